@@ -54,6 +54,7 @@ namespace Obvilor
         {
             HostLog.Write("window error: " + (ex == null ? "unknown" : ex.GetType().Name + " in " + (ex.TargetSite != null ? ex.TargetSite.Name : "?") + " (0x" + ex.HResult.ToString("X8") + ")"));
             HostLog.MarkCrashed("host: window error");
+            Fail("Something went wrong in the obvilor window, and what you were doing may not have finished. Close obvilor and start it again.", "obvilor ran into a problem");
         }
 
         // A window that opens is not enough -- a blank page still says no to

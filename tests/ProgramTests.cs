@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -23,12 +24,16 @@ public class ProgramTests
         for (int i = 0; !done(); i++) { Assert.True(i < 200, "timed out"); Thread.Sleep(50); }
     }
 
+    static Form Find(string title) { return Application.OpenForms.Cast<Form>().FirstOrDefault(o => o.Text == title); }
+
     static Form Window(string title)
     {
         Form f = null;
-        Until(() => (f = Application.OpenForms.Cast<Form>().FirstOrDefault(o => o.Text == title)) != null);
+        Until(() => (f = Find(title)) != null);
         return f;
     }
+
+    static IEnumerable<Control> All(Control c) { return c.Controls.Cast<Control>().SelectMany(o => All(o).Concat(new[] { o })); }
 
     static string Shown(Form f) { return (string)f.Invoke((Func<string>)(() => f.Controls[0].Text)); }
 
@@ -67,6 +72,26 @@ public class ProgramTests
         var f = Window("obvilor");
         Main("obvilor://join/gc2-second-invite");
         Until(() => Shown(f).Contains("gc2-second-invite"));
+        Close(f, t);
+    }
+
+    [Fact]
+    public void CrashInTheWindowIsLoggedMarkedAndTold()
+    {
+        var t = Start(null);
+        var f = Window("obvilor");
+        f.BeginInvoke((Action)(() => Application.OnThreadException(new InvalidOperationException())));
+        const string title = "obvilor ran into a problem";
+        var told = Window(title);
+        Assert.Contains(File.ReadAllLines(Log), l => l.Contains("window error: InvalidOperationException"));
+        Assert.Equal("host: window error\n", File.ReadAllText(Path.Combine(Data, "logs", "crashed")));
+        // Under Mono, Application.ThreadException keeps the handler of each earlier start in this process: each tells once.
+        for (; told != null; told = Find(title))
+        {
+            told.Invoke((Action)(() => All(told).OfType<Button>().Single(b => b.Text == "Open the logs folder").PerformClick()));
+            Until(() => told.IsDisposed);
+            f.Invoke((Action)(() => { }));
+        }
         Close(f, t);
     }
 
